@@ -195,6 +195,7 @@ namespace AlreTor
                     WebResponse response = request.GetResponse();
                     var reader = new StreamReader(response.GetResponseStream());
                     var result = reader.ReadToEnd().Trim();
+                    response.Close();
 
                     /* Don't check the result's value, let it silently fail. Otherwise, 
                      * if the hive allows you change a streamer while you are streaming,
@@ -341,6 +342,7 @@ namespace AlreTor
                         WebResponse response = request.GetResponse();
                         var reader = new StreamReader(response.GetResponseStream());
                         result = reader.ReadToEnd().Trim();
+                        response.Close();
                     }
 
                     Logger.logMsg("Response: " + result);
