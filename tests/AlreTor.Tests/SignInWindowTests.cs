@@ -82,28 +82,25 @@ namespace AlreTor.Tests
         [Fact]
         public void ActivationSignsInFromTheSettingsOnlyWithAutologin()
         {
+            // Activates a new sign-in window with the autologin setting given; true when it signed in
+            Func<string, bool> activate = autologin =>
+            {
+                Settings.Default.autologin = autologin;
+                Settings.Default.Save();
+                using (MainAppWindow window = new MainAppWindow())
+                {
+                    window.Show();
+                    TestKit.Call(window, "MainAppWindow_userCheck", window, EventArgs.Empty);
+                    Assert.Equal(window.Visible, TestKit.HivesWindows().Count == 0);
+                    return !window.Visible;
+                }
+            };
             try
             {
                 Settings.Default.ad_domain = "pelredex.test";
-                Settings.Default.autologin = "0";
-                Settings.Default.Save();
-                using (MainAppWindow window = new MainAppWindow())
-                {
-                    window.Show();
-                    TestKit.Call(window, "MainAppWindow_userCheck", window, EventArgs.Empty);
-                    Assert.True(window.Visible);
-                    Assert.Empty(TestKit.HivesWindows());
-                }
-
-                Settings.Default.autologin = "1";
-                Settings.Default.Save();
-                using (MainAppWindow window = new MainAppWindow())
-                {
-                    window.Show();
-                    TestKit.Call(window, "MainAppWindow_userCheck", window, EventArgs.Empty);
-                    Assert.False(window.Visible);
-                    Assert.Single(TestKit.HivesWindows());
-                }
+                Assert.False(activate("0"));
+                Assert.True(activate("1"));
+                Assert.Single(TestKit.HivesWindows());
             }
             finally
             {
