@@ -37,6 +37,63 @@ namespace AlreTor.Tests
         }
 
         [Fact]
+        public void SignInBindsToTheDirectoryAndClearsAWrongPassword()
+        {
+            // The directory of stubs/ldap/start.sh, where alice's password is alice-pass
+            string kept = File.Exists(ADinfo) ? File.ReadAllText(ADinfo) : null;
+            File.WriteAllText(ADinfo, "localhost:3389");
+            try
+            {
+                using (MainAppWindow window = new MainAppWindow())
+                {
+                    window.Show();
+                    TextBox password = TestKit.Field<TextBox>(window, "password");
+                    Button login = TestKit.Field<Button>(window, "login");
+                    TestKit.Field<TextBox>(window, "uname").Text = "alice";
+                    password.Text = "";
+                    Assert.False(login.Enabled);
+                    password.Text = "wrong-pass";
+                    Assert.True(login.Enabled);
+
+                    string shown = null;
+                    TestKit.WhenMessageShown(text => shown = text);
+                    login.PerformClick();
+                    Assert.Contains("Incorrect username or password", shown);
+                    Assert.Equal("", password.Text);
+                    Assert.True(window.Visible);
+
+                    password.Text = "alice-pass";
+                    shown = null;
+                    System.Windows.Forms.Timer answer = TestKit.WhenMessageShown(text => shown = text);
+                    login.PerformClick();
+                    answer.Stop();
+                    Assert.Null(shown);
+                    Assert.False(window.Visible);
+                    Assert.Single(TestKit.HivesWindows());
+                }
+            }
+            finally
+            {
+                File.Delete(ADinfo);
+                if (kept != null) File.WriteAllText(ADinfo, kept);
+                TestKit.CloseHivesWindows();
+            }
+        }
+
+        [Fact]
+        public void SilentUpdateCheckRunsForAdministratorsOnly()
+        {
+            // Tests run as root, whose group has gid 0; nobody's group is no administrators group
+            using (MainAppWindow window = new MainAppWindow())
+            {
+                Assert.False((bool)TestKit.Call(window, "IsAdministratorNoCache", "nobody"));
+                Assert.False((bool)TestKit.Call(window, "IsAdministratorNoCache", "no-such-user"));
+                TestKit.Call(window, "checkforupdates");
+                Assert.True(TestKit.Field<bool>(window, "checked_already"));
+            }
+        }
+
+        [Fact]
         public void CheckForUpdatesFollowsTheAutoupdateSetting()
         {
             try

@@ -25,9 +25,9 @@ namespace AlreTor.Tests
             return (T)owner.GetType().GetField(name, Private).GetValue(owner);
         }
 
-        public static void Call(object owner, string name, params object[] args)
+        public static object Call(object owner, string name, params object[] args)
         {
-            owner.GetType().GetMethod(name, Private).Invoke(owner, args);
+            return owner.GetType().GetMethod(name, Private).Invoke(owner, args);
         }
 
         public static void Pump(Func<bool> until, string what, int seconds = 15)
