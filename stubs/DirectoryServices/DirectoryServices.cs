@@ -30,7 +30,7 @@ namespace System.DirectoryServices
             {
                 Uri server = new Uri(path.Trim());
                 LdapConnection connection = new LdapConnection();
-                connection.Connect(server.Host, server.Port > 0 ? server.Port : 389);
+                connection.Connect(server.Host, server.Port);
                 try
                 {
                     string dn = username.Contains("=") ? username : FindUser(connection);
