@@ -41,6 +41,7 @@ namespace AlreTor.Tests
         {
             // The directory of stubs/ldap/start.sh, where alice's password is alice-pass
             string kept = File.Exists(ADinfo) ? File.ReadAllText(ADinfo) : null;
+            Directory.CreateDirectory(Path.GetDirectoryName(ADinfo));
             File.WriteAllText(ADinfo, "localhost:3389");
             try
             {
