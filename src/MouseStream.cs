@@ -1,5 +1,6 @@
 using AlreTor;
 using System;
+using System.Globalization;
 using System.IO;
 using System.Net;
 using System.Net.Sockets;
@@ -63,8 +64,8 @@ namespace AlreTor
             try
             {
                 Bitmap cursorBitmap = Win32CursorAPI.CaptureCursor(ref CursorPositionX, ref CursorPositionY);
-                int cursorWidth = cursorBitmap.Width;
-                int cursorHeight = cursorBitmap.Height;
+                int cursorWidth = cursorBitmap == null ? 0 : cursorBitmap.Width;
+                int cursorHeight = cursorBitmap == null ? 0 : cursorBitmap.Height;
 
                 // Position and size are sent as fractions of the primary screen, so the receiver
                 // can scale to any resolution. For example, x = 960 on a 1920-wide screen gives
@@ -78,12 +79,13 @@ namespace AlreTor
                 {
                     MemoryStream data = new MemoryStream();
                     cursorBitmap.Save(data, System.Drawing.Imaging.ImageFormat.Png);
+                    cursorBitmap.Dispose();
 
                     if (this.useUDP)
                     {
                         // The header is "(x,y,w,h)&length&" followed by the PNG bytes, and the
                         // length lets the receiver find where the image ends.
-                        String header = "(" + cursorScrX0 + "," + cursorScrY0 + "," + cursorWidthScr + "," + cursorHeightScr + ")" + "&" + data.Length + "&";
+                        String header = "(" + cursorScrX0.ToString(CultureInfo.InvariantCulture) + "," + cursorScrY0.ToString(CultureInfo.InvariantCulture) + "," + cursorWidthScr.ToString(CultureInfo.InvariantCulture) + "," + cursorHeightScr.ToString(CultureInfo.InvariantCulture) + ")" + "&" + data.Length + "&";
                         MemoryStream d = new MemoryStream();
                         d.Write(Encoding.ASCII.GetBytes(header), 0, header.Length);
                         // GetBuffer can be longer than the stream, so only Length bytes are
@@ -91,7 +93,7 @@ namespace AlreTor
                         d.Write(data.GetBuffer(), 0, (int)data.Length);
                         // stopMouseStream can null the socket while a tick is still running.
                         if (this.mouseSocket != null)
-                            this.mouseSocket.SendTo(d.GetBuffer(), SocketFlags.None, this.hiveEP);
+                            this.mouseSocket.SendTo(d.GetBuffer(), (int)d.Length, SocketFlags.None, this.hiveEP);
                     }
                     else
                     {

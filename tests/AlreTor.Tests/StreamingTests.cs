@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.Linq;
 using System.Net;
 using System.Net.Sockets;
@@ -289,21 +290,30 @@ namespace AlreTor.Tests
         [Fact]
         public void MouseStreamSendsPositionSizeAndPngLength()
         {
-            using (UdpClient hive = new UdpClient(new IPEndPoint(IPAddress.Parse("127.0.0.31"), 50009)))
+            // A culture with a decimal comma must not change the header's numbers
+            CultureInfo.DefaultThreadCurrentCulture = new CultureInfo("de-DE");
+            try
             {
-                hive.Client.ReceiveTimeout = 5000;
-                MouseStream mouse = new MouseStream(30, "127.0.0.31", 50009, true, null);
-                Assert.True(mouse.startMouseStream());
-                IPEndPoint sender = null;
-                byte[] datagram = hive.Receive(ref sender);
-                mouse.stopMouseStream();
+                using (UdpClient hive = new UdpClient(new IPEndPoint(IPAddress.Parse("127.0.0.31"), 50009)))
+                {
+                    hive.Client.ReceiveTimeout = 5000;
+                    MouseStream mouse = new MouseStream(30, "127.0.0.31", 50009, true, null);
+                    Assert.True(mouse.startMouseStream());
+                    IPEndPoint sender = null;
+                    byte[] datagram = hive.Receive(ref sender);
+                    mouse.stopMouseStream();
 
-                Match header = Regex.Match(Encoding.ASCII.GetString(datagram), @"^\(([^,]+),([^,]+),([^,]+),([^)]+)\)&(\d+)&");
-                Assert.True(header.Success);
-                Assert.Equal(32f / Screen.PrimaryScreen.Bounds.Width, float.Parse(header.Groups[3].Value), 5);
-                Assert.Equal(32f / Screen.PrimaryScreen.Bounds.Height, float.Parse(header.Groups[4].Value), 5);
-                Assert.Equal("\u0089PNG", Encoding.GetEncoding("iso-8859-1").GetString(datagram, header.Length, 4));
-                Assert.True(datagram.Length >= header.Length + int.Parse(header.Groups[5].Value));
+                    Match header = Regex.Match(Encoding.ASCII.GetString(datagram), @"^\(([^,]+),([^,]+),([^,]+),([^)]+)\)&(\d+)&");
+                    Assert.True(header.Success);
+                    Assert.Equal(32f / Screen.PrimaryScreen.Bounds.Width, float.Parse(header.Groups[3].Value, CultureInfo.InvariantCulture), 5);
+                    Assert.Equal(32f / Screen.PrimaryScreen.Bounds.Height, float.Parse(header.Groups[4].Value, CultureInfo.InvariantCulture), 5);
+                    Assert.Equal("\u0089PNG", Encoding.GetEncoding("iso-8859-1").GetString(datagram, header.Length, 4));
+                    Assert.True(datagram.Length >= header.Length + int.Parse(header.Groups[5].Value));
+                }
+            }
+            finally
+            {
+                CultureInfo.DefaultThreadCurrentCulture = null;
             }
         }
     }
