@@ -83,7 +83,14 @@ namespace AlreTor
             string uname = "";
             var thread = new System.Threading.Thread(() =>
             {
-                uname = UserPrincipal.Current.DisplayName.ToString();
+                try
+                {
+                    uname = UserPrincipal.Current.DisplayName.ToString();
+                }
+                catch (Exception)
+                {
+                    uname = Environment.UserName.ToString();
+                }
             });
             thread.Start();
             if (!thread.Join(TimeSpan.FromSeconds(5))) // Give the thread 5 seconds to finish
