@@ -38,10 +38,11 @@ namespace AlreTor
 
                     WlanClient.WlanInterface[] interfaceArray = client.Interfaces;
 
-                    // Only the first interface is described; the break leaves after one pass. It
-                    // may not be the interface that raised the notification.
+                    // Only the interface that raised the notification is described; the break
+                    // leaves after it.
                     foreach (WlanClient.WlanInterface wlanInterface in interfaceArray)
                     {
+                        if (wlanInterface.InterfaceGuid != notifyData.interfaceGuid) continue;
                         Wlan.WlanAssociationAttributes wlanAssociationAttributes = wlanInterface.CurrentConnection.wlanAssociationAttributes;
 
                         Wlan.Dot11Ssid ssid = wlanAssociationAttributes.dot11Ssid;            

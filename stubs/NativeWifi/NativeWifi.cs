@@ -2,10 +2,13 @@
 // Windows. The Wi-Fi adapter is a device: here the interfaces are the wireless adapters that
 // /proc/net/wireless lists (none on a machine without Wi-Fi), and no notification is ever raised
 // by the system. Only the members WifiListener uses are here.
+using System;
 using System.Collections.Generic;
 using System.Globalization;
 using System.IO;
 using System.Net.NetworkInformation;
+using System.Security.Cryptography;
+using System.Text;
 
 namespace NativeWifi
 {
@@ -39,6 +42,7 @@ namespace NativeWifi
         {
             public WlanNotificationSource notificationSource;
             public int notificationCode;
+            public Guid interfaceGuid;
         }
 
         public struct WlanConnectionNotificationData
@@ -73,6 +77,7 @@ namespace NativeWifi
             public event WlanConnectionNotificationEventHandler WlanConnectionNotification;
 
             public string InterfaceName { get; internal set; }
+            public Guid InterfaceGuid { get; internal set; }
             public int RSSI { get; internal set; }
 
             public Wlan.WlanInterfaceState InterfaceState
@@ -113,7 +118,9 @@ namespace NativeWifi
                     {
                         double.TryParse(columns[2].TrimEnd('.'), NumberStyles.Float, CultureInfo.InvariantCulture, out level);
                     }
-                    found.Add(new WlanInterface { InterfaceName = parts[0].Trim(), RSSI = (int)level });
+                    // Linux gives an adapter no GUID, so one is made from its name
+                    Guid guid = new Guid(MD5.Create().ComputeHash(Encoding.UTF8.GetBytes(parts[0].Trim())));
+                    found.Add(new WlanInterface { InterfaceName = parts[0].Trim(), InterfaceGuid = guid, RSSI = (int)level });
                 }
                 return found.ToArray();
             }
