@@ -315,10 +315,10 @@ namespace AlreTor
                 request.ContentType = "application/x-www-form-urlencoded";
                 request.Method = "POST";
 
-                // The fields are joined without URL encoding. Values containing '&' or '=' would
-                // split into extra form fields.
+                // The user and domain names are URL-encoded, so '&' or '=' in them stays inside
+                // their own form fields.
                 byte[] byteArray = Encoding.ASCII.GetBytes("link=" + stream_link + "&heartbeat=1" +
-                    "&userloggedin=" + curUser + "&domain=" + username +
+                    "&userloggedin=" + Uri.EscapeDataString(curUser) + "&domain=" + Uri.EscapeDataString(username) +
                     "&os_app_ver=" + "os: " + Environment.OSVersion + " app:" + Application.ProductVersion +
                     "&exp=" + exp_code);
                 request.ContentLength = byteArray.Length;

@@ -135,7 +135,7 @@ class HiveStandIn
             foreach (string field in body.Split('&'))
             {
                 string[] pair = field.Split(new char[] { '=' }, 2);
-                fields[pair[0]] = pair.Length > 1 ? pair[1] : "";
+                fields[pair[0]] = pair.Length > 1 ? Uri.UnescapeDataString(pair[1].Replace('+', ' ')) : "";
                 Console.WriteLine("  " + field);
             }
             string user;
