@@ -32,8 +32,9 @@ namespace AlreTor
                     // with a domain and username.
                     Application.Run(new MainAppWindow());
                 }
-                catch
+                catch (Exception ex)
                 {
+                    Logger.logMsg(ex.ToString());
                     Application.Exit();
                 }
             }
