@@ -119,8 +119,9 @@ namespace NativeWifi
                         double.TryParse(columns[2].TrimEnd('.'), NumberStyles.Float, CultureInfo.InvariantCulture, out level);
                     }
                     // Linux gives an adapter no GUID, so one is made from its name
-                    Guid guid = new Guid(MD5.Create().ComputeHash(Encoding.UTF8.GetBytes(parts[0].Trim())));
-                    found.Add(new WlanInterface { InterfaceName = parts[0].Trim(), InterfaceGuid = guid, RSSI = (int)level });
+                    string name = parts[0].Trim();
+                    Guid guid = new Guid(MD5.Create().ComputeHash(Encoding.UTF8.GetBytes(name)));
+                    found.Add(new WlanInterface { InterfaceName = name, InterfaceGuid = guid, RSSI = (int)level });
                 }
                 return found.ToArray();
             }
