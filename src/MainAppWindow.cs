@@ -62,8 +62,7 @@ namespace AlreTor
 
             try
             {
-                Domain tmpD = Domain.GetComputerDomain();
-                domain = tmpD.Name;
+                domain = Domain.GetComputerDomain().Name;
                 curUser = getUserName();
             }
             catch (Exception)
@@ -89,14 +88,14 @@ namespace AlreTor
                 }
                 catch (Exception)
                 {
-                    uname = Environment.UserName.ToString();
+                    uname = Environment.UserName;
                 }
             });
             thread.Start();
             if (!thread.Join(TimeSpan.FromSeconds(5))) // Give the thread 5 seconds to finish
             {
                 thread.Abort();
-                uname = Environment.UserName.ToString();
+                uname = Environment.UserName;
             }
 
             return uname;
@@ -226,7 +225,7 @@ namespace AlreTor
         {
             try
             {
-                if (!checked_already && IsAdministratorNoCache(Environment.UserName.ToString()))
+                if (!checked_already && IsAdministratorNoCache(Environment.UserName))
                 {
                     checked_already = true;
                     if (Properties.Settings.Default.autoupdate == "1")
@@ -259,7 +258,7 @@ namespace AlreTor
                         {
                             try
                             {
-                                curUser = Environment.UserName.ToString();
+                                curUser = Environment.UserName;
                             }
                             catch (Exception)
                             {
@@ -270,8 +269,7 @@ namespace AlreTor
                         {
                             try
                             {
-                                Domain tmpD = Domain.GetComputerDomain();
-                                domain = tmpD.Name;
+                                domain = Domain.GetComputerDomain().Name;
                                 curUser = getUserName();
                             }
                             catch (Exception)
