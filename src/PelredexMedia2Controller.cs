@@ -47,8 +47,7 @@ namespace AlreTor
         public delegate void DelegateOnPeerCallStopped(Int32 peerId, Int32 reason);
 
         /// <summary>
-        /// Only the numeric position matters here: configureLogging receives a raw 0, which is
-        /// UM_DEBUG in this ordering.
+        /// configureLogging receives the numeric position, so UM_DEBUG is 0 in this ordering.
         /// </summary>
         enum UMLogLevel
         {
@@ -170,7 +169,7 @@ namespace AlreTor
             streaming = true;
 
             // logging
-            WebrtcControllerWrapper_configureLogging(webrtcControllerWrapper, 0, Logger.logfileDirectoryStructure() + Logger.getTimestamp(true) + ".txt");
+            WebrtcControllerWrapper_configureLogging(webrtcControllerWrapper, (Int32)UMLogLevel.UM_DEBUG, Logger.logfileDirectoryStructure() + Logger.getTimestamp(true) + ".txt");
 
             // connect to server
             this.hive = hive;
